@@ -697,7 +697,7 @@ namespace SyviVel.Maintenance
             }
 
             ScheduledUpdateTaskState expectedTask = configuration.UpdatesConfigured
-                ? ScheduledUpdateTaskState.ConfiguredAndAligned
+                ? ScheduledUpdateTaskState.Healthy
                 : ScheduledUpdateTaskState.Missing;
 
             if (scheduledTask.State != expectedTask)

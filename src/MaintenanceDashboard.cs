@@ -309,6 +309,7 @@ namespace SyviVel.Maintenance
 
             var buttons = new[]
             {
+                installButton,
                 repairButton,
                 updateButton,
                 rollbackButton,
@@ -396,6 +397,7 @@ namespace SyviVel.Maintenance
             };
 
             var left = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = new Padding(0) };
+            left.Controls.Add(pluginsButton);
             left.Controls.Add(refreshButton);
             left.Controls.Add(openLogsButton);
             left.Controls.Add(exportLogsButton);
@@ -1004,8 +1006,8 @@ namespace SyviVel.Maintenance
                         // between the fresh and stale wording, and it alone turns the pulse on.
                         var heartbeatFresh = IsAgentHeartbeatFresh(configuration);
                         updatesValueLabel.Text += "\n" + text[heartbeatFresh
-                            ? UiString.AgentHeartbeatCurrent
-                            : UiString.AgentHeartbeatStale];
+                            ? UiString.UpdateAgentActive
+                            : UiString.UpdateAgentNotConfirmed];
                         updatesValueLabel.ForeColor = heartbeatFresh ? Success : AccentDark;
                         updateAgentPulse.Active = heartbeatFresh;
                         break;
@@ -1199,8 +1201,8 @@ namespace SyviVel.Maintenance
             Text = text[UiString.WindowTitle];
             subtitleLabel.Text = text[
                 hasEmbeddedPackage || application.OnlineInstallationAvailable
-                    ? UiString.ServiceMaintenance
-                    : UiString.NoPackage];
+                    ? UiString.SetupSubtitle
+                    : UiString.MaintenanceSubtitle];
             languageLabel.Text = text[UiString.Language];
             systemStatusLabel.Text = text[UiString.SystemStatus];
             packageCaptionLabel.Text = text[UiString.Package];
@@ -1373,10 +1375,10 @@ namespace SyviVel.Maintenance
 
         private void UpdateInstalledStatus()
         {
-            // A missing inspection and a NotInstalled state both show as not installed in neutral
+            // A missing inspection and a NotConfigured state both show as not installed in neutral
             // colour, not as an error.
             if (installationInspection == null
-                || installationInspection.State == PluginInstallationState.NotInstalled)
+                || installationInspection.State == PluginInstallationState.NotConfigured)
             {
                 installedValueLabel.Text = text[UiString.NotInstalled];
                 installedValueLabel.ForeColor = TextPrimary;

@@ -54,7 +54,7 @@ namespace SyviVel.Maintenance {
             }
 
             string expectedDirectoryName =
-                "RenviNo.TalrodexPOS.SyviVelScreenPlugin";
+                "RenviNo.SyrvePOS.SyviVelScreenPlugin";
             // The trailing separator is trimmed first because GetFileName returns an empty string
             // for a path ending in one, which would always fail the name check.
             string actualDirectoryName = Path.GetFileName(directory.TrimEnd(
@@ -85,7 +85,7 @@ namespace SyviVel.Maintenance {
             string manifest = Path.Combine(directory, "Manifest.xml");
             string assembly = Path.Combine(
                 directory,
-                "RenviNo.TalrodexPOS.SyviVelScreenPlugin.dll");
+                "RenviNo.SyrvePOS.SyviVelScreenPlugin.dll");
             if (!File.Exists(manifest) || !File.Exists(assembly)) {
                 return new PluginInstallationInspection(
                     PluginInstallationState.Invalid,
@@ -99,7 +99,7 @@ namespace SyviVel.Maintenance {
                 PluginManifest parsed = ReadManifest(manifest);
                 if (!string.Equals(
                         parsed.FileName,
-                        "RenviNo.TalrodexPOS.SyviVelScreenPlugin.dll",
+                        "RenviNo.SyrvePOS.SyviVelScreenPlugin.dll",
                         StringComparison.OrdinalIgnoreCase) ||
                     !string.Equals(
                         parsed.ApiVersion,

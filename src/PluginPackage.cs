@@ -20,7 +20,7 @@ namespace SyviVel.Maintenance
         private static readonly Dictionary<string, PluginAssemblyMetadata> AssemblyMetadataCache =
             new Dictionary<string, PluginAssemblyMetadata>(StringComparer.Ordinal);
 
-        private sealed class PluginAssemblyMetadata
+        internal sealed class PluginAssemblyMetadata
         {
             public PluginAssemblyMetadata(Version version, IReadOnlyList<string> references)
             {
@@ -104,9 +104,7 @@ namespace SyviVel.Maintenance
 
                 // Matching on the file name alone catches an SDK assembly in any subfolder, not
                 // only at the root.
-                var sdkAssembly = archive.Entries.Any(entry =>
-                    Path.GetFileName(entry.FullName).StartsWith("Resto.Front.Api.V", StringComparison.OrdinalIgnoreCase) &&
-                    string.Equals(Path.GetExtension(entry.FullName), ".dll", StringComparison.OrdinalIgnoreCase));
+                var sdkAssembly = archive.Entries.Any(IsFrontApiAssembly);
                 if (sdkAssembly)
                     throw new PackageValidationException("The package must not contain a Front API SDK assembly.");
 
@@ -118,14 +116,29 @@ namespace SyviVel.Maintenance
             }
         }
 
+        internal static bool IsFrontApiAssembly(ZipArchiveEntry entry)
+        {
+            return Path.GetFileName(entry.FullName).StartsWith("Resto.Front.Api.V", StringComparison.OrdinalIgnoreCase) &&
+                   string.Equals(Path.GetExtension(entry.FullName), ".dll", StringComparison.OrdinalIgnoreCase);
+        }
+
         public string ExtractToStaging(string pluginsDirectory)
+        {
+            return ExtractToStaging(PackagePath, pluginsDirectory, entry => false);
+        }
+
+        /// <summary>
+        /// Extracts the package into a new staging folder under the given directory, leaving out
+        /// the entries that skip selects.
+        /// </summary>
+        internal static string ExtractToStaging(string packagePath, string pluginsDirectory, Func<ZipArchiveEntry, bool> skip)
         {
             var targetDirectory = Path.GetFullPath(pluginsDirectory);
             Directory.CreateDirectory(targetDirectory);
 
             // Disk space is checked from the header lengths before the staging folder exists. A
             // failure here leaves nothing to clean up.
-            using (var preflight = ZipFile.OpenRead(PackagePath))
+            using (var preflight = ZipFile.OpenRead(packagePath))
             {
                 DiskSpacePreflight.EnsureAvailable(targetDirectory, preflight.Entries.Sum(entry => entry.Length));
             }
@@ -137,9 +150,9 @@ namespace SyviVel.Maintenance
 
             try
             {
-                using (var archive = ZipFile.OpenRead(PackagePath))
+                using (var archive = ZipFile.OpenRead(packagePath))
                 {
-                    foreach (var entry in archive.Entries)
+                    foreach (var entry in archive.Entries.Where(candidate => !skip(candidate)))
                     {
                         var relativePath = entry.FullName.Replace('/', Path.DirectorySeparatorChar);
                         // GetFullPath resolves any ".." the entry name still holds, so the
@@ -178,7 +191,7 @@ namespace SyviVel.Maintenance
             }
         }
 
-        private static void ValidateEntries(ZipArchive archive)
+        internal static void ValidateEntries(ZipArchive archive)
         {
             if (archive.Entries.Count == 0 || archive.Entries.Count > MaximumFileCount)
                 throw new PackageValidationException("The plugin package contains an invalid number of entries.");
@@ -225,7 +238,7 @@ namespace SyviVel.Maintenance
             }
         }
 
-        private static ZipArchiveEntry RequireEntry(ZipArchive archive, string name)
+        internal static ZipArchiveEntry RequireEntry(ZipArchive archive, string name)
         {
             var entry = archive.Entries.FirstOrDefault(candidate =>
                 string.Equals(candidate.FullName, name, StringComparison.OrdinalIgnoreCase));
@@ -252,7 +265,7 @@ namespace SyviVel.Maintenance
             return port;
         }
 
-        private static PluginAssemblyMetadata ReadAssemblyMetadata(ZipArchiveEntry pluginEntry)
+        internal static PluginAssemblyMetadata ReadAssemblyMetadata(ZipArchiveEntry pluginEntry)
         {
             try
             {
@@ -306,7 +319,7 @@ namespace SyviVel.Maintenance
             }
         }
 
-        private static void ValidateApiReference(PluginAssemblyMetadata assembly, string apiVersion)
+        internal static void ValidateApiReference(PluginAssemblyMetadata assembly, string apiVersion)
         {
             if (assembly.Version == null)
                 throw new PackageValidationException("The plugin assembly version is missing.");

@@ -52,7 +52,7 @@ namespace SyviVel.Maintenance
             dynamic registered = null;
             try
             {
-                service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
+                service = Activator.CreateInstance(ComActivation.GetTypeFromProgId("Schedule.Service"));
                 service.Connect();
                 rootFolder = service.GetFolder("\\");
                 try
@@ -152,7 +152,7 @@ namespace SyviVel.Maintenance
             dynamic task = null;
             try
             {
-                service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
+                service = Activator.CreateInstance(ComActivation.GetTypeFromProgId("Schedule.Service"));
                 service.Connect();
                 rootFolder = service.GetFolder("\\");
                 // Only the not-found case maps to Missing. Other GetTask failures fall through to
@@ -192,7 +192,7 @@ namespace SyviVel.Maintenance
             dynamic rootFolder = null;
             try
             {
-                service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
+                service = Activator.CreateInstance(ComActivation.GetTypeFromProgId("Schedule.Service"));
                 service.Connect();
                 rootFolder = service.GetFolder("\\");
                 try

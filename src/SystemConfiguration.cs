@@ -30,8 +30,8 @@ namespace SyviVel.Maintenance
             string action = "initialize the Windows Firewall API";
             try
             {
-                Type policyType = Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true);
-                Type ruleType = Type.GetTypeFromProgID("HNetCfg.FWRule", true);
+                Type policyType = ComActivation.GetTypeFromProgId("HNetCfg.FwPolicy2");
+                Type ruleType = ComActivation.GetTypeFromProgId("HNetCfg.FWRule");
                 policy = Activator.CreateInstance(policyType);
                 dynamic dynamicPolicy = policy;
                 rules = dynamicPolicy.Rules;
