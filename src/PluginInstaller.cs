@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -80,7 +81,7 @@ namespace SyviVel.Maintenance
             string backupRoot = GetBackupRoot(root);
             string knownBackup = string.IsNullOrWhiteSpace(configuredBackup) ? null : Path.GetFullPath(configuredBackup);
 
-            foreach (string legacy in Directory.GetDirectories(root, PluginDirectoryName + ".*"))
+            foreach (string legacy in GetCopies(root))
             {
                 Directory.CreateDirectory(backupRoot);
                 string target = Path.Combine(backupRoot, Path.GetFileName(legacy));
@@ -105,7 +106,7 @@ namespace SyviVel.Maintenance
                 .Where(path => !string.IsNullOrWhiteSpace(path))
                 .Select(Path.GetFullPath)
                 .ToArray();
-            foreach (string backup in Directory.GetDirectories(backupRoot, PluginDirectoryName + ".*"))
+            foreach (string backup in GetCopies(backupRoot))
             {
                 if (!keep.Contains(backup, StringComparer.OrdinalIgnoreCase))
                     PluginPackage.TryDeleteDirectory(backup);
@@ -148,6 +149,16 @@ namespace SyviVel.Maintenance
                     Directory.Move(backupDirectory, destination);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Folders named after the plugin with a suffix, such as its backups; filtered by hand
+        /// because the pattern "name.*" matches "name" itself on Windows.
+        /// </summary>
+        private static IEnumerable<string> GetCopies(string directory)
+        {
+            return Directory.GetDirectories(directory).Where(path =>
+                Path.GetFileName(path).StartsWith(PluginDirectoryName + ".", StringComparison.OrdinalIgnoreCase));
         }
 
         private static string CreateBackupPath(string backupRoot)

@@ -115,8 +115,8 @@ namespace SyviVel.Maintenance
         }
 
         /// <summary>
-        /// The package must match the manifest's hash, pass PluginPackage.Inspect and carry the
-        /// manifest's version; a package that fails is not kept.
+        /// The package must match the manifest's hash and pass PluginPackage.Inspect; a package
+        /// that fails is not kept.
         /// </summary>
         private async Task<string> DownloadPackageAsync(MaintenanceConfiguration configuration, UpdateManifest manifest, CancellationToken token)
         {
@@ -124,8 +124,7 @@ namespace SyviVel.Maintenance
             string path = SaveVerified(await GetBytesAsync(uri, token).ConfigureAwait(false), manifest.Sha256, "SyviVel-" + manifest.ParsedVersion);
             try
             {
-                if (PluginPackage.Inspect(path).Version != manifest.ParsedVersion)
-                    throw new UpdateSecurityException("The downloaded package version differs from the signed manifest.");
+                PluginPackage.Inspect(path);
                 return path;
             }
             catch
