@@ -43,9 +43,9 @@ namespace SyviVel.Maintenance
             StartPosition = FormStartPosition.CenterParent;
             ClientSize = new Size(width, 120);
             AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            AutoSizeMode = AutoSizeMode.GrowOnly;
             fields.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            fields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, width - 200));
+            fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             Controls.Add(fields);
             Controls.Add(buttons);
             MessageLabel = AddText(string.Empty, Danger);

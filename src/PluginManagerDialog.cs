@@ -31,7 +31,8 @@ namespace SyviVel.Maintenance
             FullRowSelect = true,
             MultiSelect = false,
             HideSelection = false,
-            Height = 280
+            Dock = DockStyle.Fill,
+            MinimumSize = new Size(680, 280)
         };
         private readonly Label statusLabel;
         private readonly Button addButton;
