@@ -15,12 +15,12 @@ namespace SyviVel.Maintenance
 {
     internal sealed class MaintenanceDashboard : Form
     {
-        private static readonly Color Accent = Color.FromArgb(0, 113, 117);
+        internal static readonly Color Accent = Color.FromArgb(0, 113, 117);
         private static readonly Color AccentDark = Color.FromArgb(0, 91, 95);
-        private static readonly Color TextPrimary = Color.FromArgb(35, 45, 55);
-        private static readonly Color TextSecondary = Color.FromArgb(91, 103, 113);
-        private static readonly Color Success = Color.FromArgb(25, 121, 83);
-        private static readonly Color Danger = Color.FromArgb(184, 49, 47);
+        internal static readonly Color TextPrimary = Color.FromArgb(35, 45, 55);
+        internal static readonly Color TextSecondary = Color.FromArgb(91, 103, 113);
+        internal static readonly Color Success = Color.FromArgb(25, 121, 83);
+        internal static readonly Color Danger = Color.FromArgb(184, 49, 47);
 
         private readonly bool hasEmbeddedPackage;
         private readonly string[] startupArguments;

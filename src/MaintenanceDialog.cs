@@ -10,10 +10,10 @@ namespace SyviVel.Maintenance
     /// </summary>
     internal abstract class MaintenanceDialog : Form
     {
-        protected static readonly Color Accent = Color.FromArgb(0, 113, 117);
-        protected static readonly Color TextPrimary = Color.FromArgb(35, 45, 55);
-        protected static readonly Color TextSecondary = Color.FromArgb(91, 103, 113);
-        protected static readonly Color Danger = Color.FromArgb(184, 49, 47);
+        protected static readonly Color Accent = MaintenanceDashboard.Accent;
+        protected static readonly Color TextPrimary = MaintenanceDashboard.TextPrimary;
+        protected static readonly Color TextSecondary = MaintenanceDashboard.TextSecondary;
+        protected static readonly Color Danger = MaintenanceDashboard.Danger;
 
         private readonly TableLayoutPanel fields = new TableLayoutPanel
         {

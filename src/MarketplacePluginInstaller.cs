@@ -15,7 +15,7 @@ namespace SyviVel.Maintenance
         private const string RemovedMarker = ".removed-";
         private const string TimestampFormat = "yyyyMMddHHmmss";
 
-        public ManagedPluginInstallationResult Install(
+        public InstallationResult Install(
             MarketplacePluginPackage package,
             string pluginsDirectory)
         {
@@ -75,7 +75,7 @@ namespace SyviVel.Maintenance
                 }
 
                 MaintenanceLog.Info("Installed managed plugin " + package.Details.DirectoryName + " version " + package.Details.Version + ".");
-                return new ManagedPluginInstallationResult(destination, backupDirectory, package.Details.Version);
+                return new InstallationResult(destination, backupDirectory, package.Details.Version);
             }
             finally
             {
@@ -160,9 +160,9 @@ namespace SyviVel.Maintenance
         }
     }
 
-    internal sealed class ManagedPluginInstallationResult
+    internal sealed class InstallationResult
     {
-        public ManagedPluginInstallationResult(
+        public InstallationResult(
             string pluginDirectory,
             string backupDirectory,
             string version)

@@ -176,20 +176,6 @@ namespace SyviVel.Maintenance
         }
     }
 
-    internal sealed class InstallationResult
-    {
-        public InstallationResult(string pluginDirectory, string backupDirectory, string version)
-        {
-            PluginDirectory = pluginDirectory;
-            BackupDirectory = backupDirectory;
-            Version = version;
-        }
-
-        public string PluginDirectory { get; }
-        public string BackupDirectory { get; }
-        public string Version { get; }
-    }
-
     /// <summary>Refuses work that would not fit on the target volume.</summary>
     internal static class DiskSpacePreflight
     {

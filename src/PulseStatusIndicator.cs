@@ -10,7 +10,7 @@ namespace SyviVel.Maintenance
     /// </summary>
     internal sealed class PulseStatusIndicator : Control
     {
-        private static readonly Color DotColor = Color.FromArgb(25, 121, 83);
+        private static readonly Color DotColor = MaintenanceDashboard.Success;
         private readonly Timer timer = new Timer { Interval = 60 };
         private int phase;
         private bool active;

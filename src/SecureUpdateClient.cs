@@ -56,9 +56,7 @@ namespace SyviVel.Maintenance
         {
             if (!configuration.MarketplaceConfigured)
                 throw new UpdateSecurityException("The marketplace catalog is not configured.");
-            Uri uri = UpdateUriPolicy.Require(configuration.PluginCatalogUrl, "marketplace catalog", configuration.AllowHttpUpdates);
-            byte[] document = await GetBytesAsync(uri, token).ConfigureAwait(false);
-            byte[] signature = await GetBytesAsync(new Uri(uri.AbsoluteUri + ".sig"), token).ConfigureAwait(false);
+            (byte[] document, byte[] signature) = await DownloadSignedAsync(configuration.PluginCatalogUrl, "marketplace catalog", configuration, token).ConfigureAwait(false);
             MarketplaceCatalog catalog = ReadCatalog(configuration, document, signature);
 
             Directory.CreateDirectory(MaintenancePaths.RootDirectory);
@@ -100,9 +98,7 @@ namespace SyviVel.Maintenance
         {
             if (!configuration.UpdatesConfigured)
                 throw new UpdateSecurityException("Signed updates are not configured.");
-            Uri uri = UpdateUriPolicy.Require(configuration.UpdateManifestUrl, "update manifest", configuration.AllowHttpUpdates);
-            byte[] document = await GetBytesAsync(uri, token).ConfigureAwait(false);
-            byte[] signature = await GetBytesAsync(new Uri(uri.AbsoluteUri + ".sig"), token).ConfigureAwait(false);
+            (byte[] document, byte[] signature) = await DownloadSignedAsync(configuration.UpdateManifestUrl, "update manifest", configuration, token).ConfigureAwait(false);
             VerifySignature(configuration.UpdateCertificateBase64, document, signature);
 
             UpdateManifest manifest = Deserialize<UpdateManifest>(document, "update manifest");
@@ -176,6 +172,14 @@ namespace SyviVel.Maintenance
                 throw new UpdateSecurityException("The signature cannot be verified: " + exception.Message, exception);
             }
             throw new UpdateSecurityException("The signature does not match the pinned update certificate.");
+        }
+
+        /// <summary>A signed document and its signature, read from its URL and the URL plus ".sig".</summary>
+        private async Task<(byte[] Document, byte[] Signature)> DownloadSignedAsync(string url, string description, MaintenanceConfiguration configuration, CancellationToken token)
+        {
+            Uri uri = UpdateUriPolicy.Require(url, description, configuration.AllowHttpUpdates);
+            byte[] document = await GetBytesAsync(uri, token).ConfigureAwait(false);
+            return (document, await GetBytesAsync(new Uri(uri.AbsoluteUri + ".sig"), token).ConfigureAwait(false));
         }
 
         private async Task<byte[]> GetBytesAsync(Uri uri, CancellationToken token)
