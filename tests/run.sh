@@ -6,6 +6,8 @@ cd "$(dirname "$0")/.."
 root=$PWD
 fixtures=$root/out/fixtures
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
+# The compiler and MSBuild servers that the builds start do not outlive the run.
+trap 'dotnet build-server shutdown >/dev/null 2>&1 || true' EXIT
 
 dotnet build SyviVel.Maintenance.csproj -c Release -v q -nologo
 
