@@ -327,7 +327,7 @@ namespace SyviVel.Maintenance
                 && value.All(character => char.IsLetterOrDigit(character) || character == '-' || character == '_' || character == '.');
         }
 
-        private static bool IsSimpleName(string value)
+        internal static bool IsSimpleName(string value)
         {
             return !string.IsNullOrWhiteSpace(value)
                 && string.Equals(Path.GetFileName(value), value, StringComparison.Ordinal)
@@ -335,7 +335,7 @@ namespace SyviVel.Maintenance
                 && value.IndexOf('.') != 0;
         }
 
-        private static bool IsApiVersion(string value)
+        internal static bool IsApiVersion(string value)
         {
             if (string.IsNullOrWhiteSpace(value) || value.Length < 2 || value[0] != 'V')
             {

@@ -41,15 +41,9 @@ namespace SyviVel.Maintenance
 
                     string fileName = manifest?.Element("FileName")?.Value?.Trim();
                     string apiVersion = manifest?.Element("ApiVersion")?.Value?.Trim().ToUpperInvariant();
-                    if (string.IsNullOrWhiteSpace(fileName)
-                        || !string.Equals(Path.GetFileName(fileName), fileName, StringComparison.Ordinal)
-                        || fileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
-                        || !fileName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)
-                        || fileName.Length == 4)
-                    {
+                    if (!MarketplaceCatalogEntry.IsSimpleName(fileName) || !fileName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
                         throw new PackageValidationException("Manifest.xml names an invalid plugin assembly.");
-                    }
-                    if (apiVersion == null || apiVersion.Length < 2 || apiVersion[0] != 'V' || !int.TryParse(apiVersion.Substring(1), out int api) || api <= 0)
+                    if (!MarketplaceCatalogEntry.IsApiVersion(apiVersion))
                         throw new PackageValidationException("Manifest.xml contains an unsupported ApiVersion.");
                     if (!int.TryParse(manifest.Element("LicenseModuleId")?.Value?.Trim(), out int moduleId) || moduleId <= 0)
                         throw new PackageValidationException("Manifest.xml contains an invalid LicenseModuleId.");
