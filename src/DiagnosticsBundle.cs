@@ -20,7 +20,11 @@ namespace SyviVel.Maintenance
                 path = Path.ChangeExtension(path, null) + "-" + Guid.NewGuid().ToString("N") + ".zip";
 
             string logDirectory = Path.GetDirectoryName(MaintenanceLog.LogPath ?? string.Empty);
-            var files = (Directory.Exists(logDirectory) ? Directory.GetFiles(logDirectory, "*.log") : new string[0])
+            // The maintenance logs' own pattern: the log's name with any day in place of its date
+            // (yyyyMMdd.log), so other logs in a shared folder such as temp stay out.
+            string logName = Path.GetFileName(MaintenanceLog.LogPath ?? string.Empty);
+            string logPattern = logName.Substring(0, Math.Max(0, logName.Length - "yyyyMMdd.log".Length)) + "*.log";
+            var files = (Directory.Exists(logDirectory) ? Directory.GetFiles(logDirectory, logPattern) : new string[0])
                 .Concat(new[] { MaintenancePaths.StateFile, MaintenancePaths.RuntimeStatusFile })
                 .Where(File.Exists)
                 .Distinct(StringComparer.OrdinalIgnoreCase);

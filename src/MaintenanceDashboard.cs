@@ -641,7 +641,7 @@ namespace SyviVel.Maintenance
             }
         }
 
-        private async Task ConfigureUpdatesAsync()
+        internal async Task ConfigureUpdatesAsync()
         {
             // The Update Settings button is disabled when configuration is null. This check also
             // covers the call made from the plugin manager.

@@ -92,8 +92,17 @@ namespace SyviVel.Maintenance
                 cachedCatalogOnly: false))
             {
                 Application.Run(dialog);
+                if (!dialog.OpenUpdateSettingsRequested)
+                    return ExitCodes.Success;
             }
-            return ExitCodes.Success;
+
+            // As from the dashboard's plugin manager, the update settings open over the dashboard.
+            using (var dashboard = new MaintenanceDashboard(hasEmbeddedPackage))
+            {
+                dashboard.Shown += async (sender, args) => await dashboard.ConfigureUpdatesAsync();
+                Application.Run(dashboard);
+                return dashboard.ExitCode;
+            }
         }
     }
 }

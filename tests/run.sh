@@ -14,6 +14,9 @@ dotnet build SyviVel.Maintenance.csproj -c Release -v q -nologo
 rm -rf "$fixtures"
 mkdir -p "$fixtures"
 export HOST_DIR=$root/bin/Release/net48
+# Every copy of the program, the installed one too, finds the HTTP Server API stand-in as the
+# README's start section has it.
+export LD_LIBRARY_PATH=$HOST_DIR
 stubs/pack.sh syvivel V8 1.0.0.0 8123 "$fixtures/syvivel-v8-1.0.0.0.zip"
 stubs/pack.sh syvivel V8 1.0.1.0 8123 "$fixtures/syvivel-v8-1.0.1.0.zip"
 stubs/pack.sh syvivel V8 1.0.0.0 8123 "$fixtures/syvivel-v8-wrong-module.zip" 19011701

@@ -27,7 +27,7 @@ namespace SyviVel.Maintenance.Tests
                 Assert.Contains("\"InstalledVersion\":\"1.0.0.0\"", File.ReadAllText("/usr/share/SyviVel/Maintenance/state.json"));
                 Assert.Contains(Prefix + "\tD:(A;;GX;;;" + Scenario.Sid + ")", File.ReadAllLines(ReservationFile));
                 Assert.Contains("<LocalPorts>8123</LocalPorts>", File.ReadAllText("/usr/share/SyviVelStandIns/firewall/SyviVel Local API.xml"));
-                Assert.True(File.Exists(Path.Combine(scenario.Directory, "SyviVel", "Maintenance", "SyviVel.Maintenance.exe")));
+                Assert.Equal(0, scenario.RunHost(Path.Combine(scenario.Directory, "SyviVel", "Maintenance", "SyviVel.Maintenance.exe"), "repair").ExitCode);
 
                 RunResult status = scenario.Run("status");
                 Assert.Equal(0, status.ExitCode);
