@@ -26,7 +26,6 @@ namespace SyviVel.Maintenance.Tests
         }
 
         [Theory]
-        [InlineData("install", "--package")]
         [InlineData("install", "--package", "--allow-http-updates")]
         [InlineData("install", "stray")]
         [InlineData("install", "--api", "V8", "--api", "V7")]

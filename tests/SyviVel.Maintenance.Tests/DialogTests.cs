@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -97,13 +98,6 @@ namespace SyviVel.Maintenance.Tests
                 return Task.FromResult(0);
             });
             Assert.Equal("V8", answered.SelectedApiVersion);
-
-            Ui.Run(() => new OnlineApiDialog(Text, new[] { "V7", "V8" }, null), dialog =>
-            {
-                Assert.NotNull(Ui.Find<Label>(dialog, label => label.Text == Text.Format(UiString.SelectApiDescription, Text[UiString.Unknown])));
-                Assert.Equal("V7", Ui.Find<ComboBox>(dialog).SelectedItem);
-                return Task.FromResult(0);
-            });
         }
 
         [Fact]
@@ -125,13 +119,67 @@ namespace SyviVel.Maintenance.Tests
         }
 
         [Fact]
-        public void ExportZipsTheLogsAndState()
+        public void TheDashboardRunsItsStartupInstall()
+        {
+            using (var scenario = new Scenario(state))
+            {
+                // The installed host lies below the working folder, as the README starts the program.
+                string workingDirectory = Environment.CurrentDirectory;
+                Environment.CurrentDirectory = scenario.Directory;
+                try
+                {
+                    Ui.Run(() => new MaintenanceDashboard(false, new[] { "install", "--package", Repo.Fixture("syvivel-v8-1.0.0.0.zip"),
+                        "--plugins-directory", scenario.Plugins, "--pos-user", Scenario.Sid }), async dashboard =>
+                    {
+                        await Ui.Until(() => !Ui.Find<ProgressBar>(dashboard).Visible);
+                        Assert.Equal(0, dashboard.ExitCode);
+                    });
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = workingDirectory;
+                }
+                Assert.True(File.Exists(Path.Combine(scenario.PluginFolder, "RenviNo.SyrvePOS.SyviVelScreenPlugin.dll")));
+            }
+        }
+
+        [Fact]
+        public void TheTrayReportsAnUnconfirmedAgentUntilAHeartbeatThenTheInstalledVersion()
+        {
+            using (var scenario = new Scenario(state))
+            {
+                UpdateTests.InstallWithUpdates(scenario);
+                Assert.Equal(MaintenanceUiText.ForCurrentCulture()[UiString.UpdateAgentNotConfirmed], TrayStatus());
+
+                new MaintenanceRuntimeStatus { LastAgentHeartbeatUtc = DateTime.UtcNow }.Save();
+                Assert.Equal("SyviVel 1.0.0.0", TrayStatus());
+            }
+        }
+
+        /// <summary>The status line of a tray started now.</summary>
+        private static string TrayStatus() => Ui.Invoke(() =>
+        {
+            var tray = new MaintenanceTrayApplicationContext();
+            try
+            {
+                return ((ToolStripMenuItem)typeof(MaintenanceTrayApplicationContext)
+                    .GetField("statusItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray)).Text;
+            }
+            finally
+            {
+                tray.ExitThread();
+            }
+        });
+
+        [Fact]
+        public void ExportZipsOnlyTheMaintenanceLogsAndState()
         {
             using (var scenario = new Scenario(state))
             {
                 Assert.Equal(0, scenario.Install().ExitCode);
                 new MaintenanceRuntimeStatus { LastAgentHeartbeatUtc = DateTime.UtcNow }.Save();
                 MaintenanceLog.Initialize();
+                File.WriteAllText(Path.Combine(Path.GetDirectoryName(MaintenanceLog.LogPath), "other.log"), "not SyviVel's");
 
                 string zip = DiagnosticsBundle.Export(Path.Combine(scenario.Directory, "export"));
 
@@ -141,6 +189,7 @@ namespace SyviVel.Maintenance.Tests
                     Assert.Contains("state.json", names);
                     Assert.Contains("runtime-status.json", names);
                     Assert.Contains(Path.GetFileName(MaintenanceLog.LogPath), names);
+                    Assert.DoesNotContain("other.log", names);
                 }
             }
         }

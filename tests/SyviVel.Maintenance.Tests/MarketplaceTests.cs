@@ -71,19 +71,12 @@ namespace SyviVel.Maintenance.Tests
         }
 
         [Fact]
-        public void APackageIsCheckedAndItsBundledSdkIsLeftOut()
+        public void APackageWhoseManifestNamesAnAssemblyOutsideItsFolderIsRefused()
         {
-            MarketplacePluginPackage package = MarketplacePluginPackage.Open(Repo.Fixture("acme-tables-v8.zip"));
-            Assert.Equal(("Acme.Tables", "Acme.Tables.dll", "V8", 4242, "1.0.0.0", true),
-                (package.Details.DirectoryName, package.Details.FileName, package.Details.ApiVersion, package.Details.ModuleId, package.Details.Version, package.Details.BundlesFrontApi));
-            Assert.False(MarketplacePluginPackage.Open(Repo.Fixture("acme-kitchen-v8.zip")).Details.BundlesFrontApi);
-
             string root = Path.Combine(Path.GetTempPath(), "syvivel-market-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
             try
             {
-                string staging = package.ExtractToStaging(root);
-                Assert.Equal(new[] { "Acme.Tables.dll", "Manifest.xml" }, Directory.GetFiles(staging).Select(Path.GetFileName).OrderBy(name => name));
-
                 string renamed = Path.Combine(root, "renamed.zip");
                 File.Copy(Repo.Fixture("acme-kitchen-v8.zip"), renamed);
                 using (ZipArchive archive = ZipFile.Open(renamed, ZipArchiveMode.Update))

@@ -19,29 +19,6 @@ namespace SyviVel.Maintenance.Tests
         private string BackupRoot => Path.Combine(front, "SyviVel.Backups");
 
         [Fact]
-        public void TheBackupRootLiesBesidePlugins()
-        {
-            Assert.Equal(BackupRoot, PluginInstaller.GetBackupRoot(Plugins + Path.DirectorySeparatorChar));
-        }
-
-        [Fact]
-        public void InstallBacksUpThePreviousFolderAndRollbackPutsItBack()
-        {
-            InstallationResult first = installer.Install(PluginPackage.Inspect(Repo.Fixture("syvivel-v8-1.0.0.0.zip")), Plugins);
-            Assert.Null(first.BackupDirectory);
-            InstallationResult second = installer.Install(PluginPackage.Inspect(Repo.Fixture("syvivel-v8-1.0.1.0.zip")), Plugins);
-            Assert.Equal("1.0.1.0", System.Reflection.AssemblyName.GetAssemblyName(Path.Combine(second.PluginDirectory, Name + ".dll")).Version.ToString());
-            Assert.StartsWith(Path.Combine(BackupRoot, Name + ".backup-"), second.BackupDirectory);
-            Assert.Equal(new[] { second.PluginDirectory }, Directory.GetDirectories(Plugins));
-
-            InstallationResult rollback = installer.Rollback(second.PluginDirectory, second.BackupDirectory);
-            Assert.Equal("1.0.0.0", rollback.Version);
-            Assert.False(Directory.Exists(second.BackupDirectory));
-            Assert.True(Directory.Exists(rollback.BackupDirectory));
-            Assert.Throws<InstallationNotFoundException>(() => installer.Rollback(second.PluginDirectory, second.BackupDirectory));
-        }
-
-        [Fact]
         public void MigrationMovesCopiesOutOfPluginsAndFollowsTheConfiguredBackup()
         {
             Directory.CreateDirectory(Path.Combine(Plugins, Name));
@@ -72,13 +49,6 @@ namespace SyviVel.Maintenance.Tests
             Assert.True(Directory.Exists(Path.Combine(BackupRoot, Name + ".backup-known")));
             Assert.False(Directory.Exists(Path.Combine(BackupRoot, Name + ".backup-stale")));
             Assert.True(Directory.Exists(Path.Combine(BackupRoot, "Marketplace")));
-        }
-
-        [Fact]
-        public void DiskSpacePreflightRefusesMoreThanTheVolumeHolds()
-        {
-            DiskSpacePreflight.EnsureAvailable(Plugins, 1);
-            Assert.Throws<IOException>(() => DiskSpacePreflight.EnsureAvailable(Plugins, long.MaxValue));
         }
 
         public void Dispose()

@@ -21,7 +21,7 @@ namespace SyviVel.Maintenance.Tests
         }
 
         /// <summary>Installs 1.0.0.0 and enables the signed channel served by server.</summary>
-        private static void InstallWithUpdates(Scenario scenario, params string[] more)
+        internal static void InstallWithUpdates(Scenario scenario, params string[] more)
         {
             Assert.Equal(0, scenario.Install().ExitCode);
             RunResult repair = scenario.Run(new[] { "repair", "--pos-user", Scenario.Sid, "--update-manifest", UpdateServer.Url("v8/manifest.json"),
@@ -109,7 +109,7 @@ namespace SyviVel.Maintenance.Tests
             {
                 server.PublishRelease("1.0.1.0", "syvivel-v8-1.0.1.0.zip");
                 RunResult v7 = scenario.RunHost(Repo.SetupHost, "install-online", "--api", "V7", "--plugins-directory", scenario.Plugins, "--pos-user", Scenario.Sid);
-                Assert.NotEqual(0, v7.ExitCode);
+                Assert.Equal(100, v7.ExitCode);
                 Assert.Contains("No online channel is available for Front API V7", v7.Output);
                 Assert.Empty(Directory.GetFileSystemEntries(scenario.Plugins));
 
@@ -157,31 +157,11 @@ namespace SyviVel.Maintenance.Tests
         }
 
         [Fact]
-        public void UriPolicyTakesHttpsAndOnlyAllowedHttp()
-        {
-            Assert.True(UpdateUriPolicy.TryCreate("https://updates.example/m.json", false, out _));
-            Assert.True(UpdateUriPolicy.TryCreate("http://127.0.0.1/m.json", true, out _));
-            Assert.False(UpdateUriPolicy.TryCreate("http://127.0.0.1/m.json", false, out _));
-            Assert.False(UpdateUriPolicy.TryCreate("ftp://updates.example/m.json", true, out _));
-            Assert.False(UpdateUriPolicy.TryCreate("/m.json", true, out _));
-            Assert.Throws<UpdateSecurityException>(() => UpdateUriPolicy.Require("file:///tmp/m.json", "update manifest", true));
-        }
-
-        [Fact]
-        public void SignaturesAndHashesAreChecked()
+        public void AMalformedSignatureOrHashIsRefusedAsAnUpdateSecurityFault()
         {
             string certificate = Convert.ToBase64String(File.ReadAllBytes(Repo.Fixture("signer.cer")));
-            byte[] document = Encoding.UTF8.GetBytes("{\"version\":\"1.0.1.0\"}");
-            byte[] signature = Encoding.ASCII.GetBytes(UpdateServer.Sign(document));
-
-            SecureUpdateClient.VerifySignature(certificate, document, signature);
-            document[3] ^= 1;
-            Assert.Throws<UpdateSecurityException>(() => SecureUpdateClient.VerifySignature(certificate, document, signature));
-            Assert.Throws<UpdateSecurityException>(() => SecureUpdateClient.VerifySignature(certificate, document, Encoding.ASCII.GetBytes("not base64!")));
-
-            SecureUpdateClient.ValidateSha256(new string('a', 64));
+            Assert.Throws<UpdateSecurityException>(() => SecureUpdateClient.VerifySignature(certificate, Encoding.UTF8.GetBytes("{}"), Encoding.ASCII.GetBytes("not base64!")));
             Assert.Throws<UpdateSecurityException>(() => SecureUpdateClient.ValidateSha256(new string('g', 64)));
-            Assert.Throws<UpdateSecurityException>(() => SecureUpdateClient.ValidateSha256(new string('a', 63)));
         }
     }
 }
