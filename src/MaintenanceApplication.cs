@@ -471,7 +471,7 @@ namespace SyviVel.Maintenance
         private MaintenanceResult Repair(CommandLine commandLine)
         {
             MaintenanceConfiguration configuration =
-                RequireInstalledConfiguration();
+                RequireConfiguration();
 
             // The account is chosen in this order: an explicit --pos-user, then the saved SID,
             // then the active console user.

@@ -237,7 +237,7 @@ namespace SyviVel.Maintenance
                     FileName = executable,
                     Arguments = "--ui",
                     UseShellExecute = true
-                });
+                })?.Dispose();
             }
             catch (Exception exception)
             {

@@ -176,7 +176,7 @@ namespace SyviVel.Maintenance
                         using (var source = entry.Open())
                         using (var destination = new FileStream(destinationPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                         {
-                            source.CopyTo(destination);
+                            CopyDeclaredLength(entry, source, destination);
                         }
                     }
                 }
@@ -238,6 +238,24 @@ namespace SyviVel.Maintenance
             }
         }
 
+        /// <summary>
+        /// Copies an entry's data up to the uncompressed length its header declares, which the size
+        /// checks counted. Data that expands beyond that length is rejected.
+        /// </summary>
+        private static void CopyDeclaredLength(ZipArchiveEntry entry, Stream source, Stream destination)
+        {
+            var buffer = new byte[81920];
+            var remaining = entry.Length;
+            int read;
+            while ((read = source.Read(buffer, 0, (int)Math.Min(buffer.Length, remaining + 1))) > 0)
+            {
+                if (read > remaining)
+                    throw new PackageValidationException("The package entry expands beyond its declared size: " + entry.FullName);
+                destination.Write(buffer, 0, read);
+                remaining -= read;
+            }
+        }
+
         internal static ZipArchiveEntry RequireEntry(ZipArchive archive, string name)
         {
             var entry = archive.Entries.FirstOrDefault(candidate =>
@@ -272,7 +290,7 @@ namespace SyviVel.Maintenance
                 using (var stream = pluginEntry.Open())
                 using (var buffer = new MemoryStream())
                 {
-                    stream.CopyTo(buffer);
+                    CopyDeclaredLength(pluginEntry, stream, buffer);
                     var assemblyBytes = buffer.ToArray();
                     var hash = ComputeSha256(assemblyBytes);
 

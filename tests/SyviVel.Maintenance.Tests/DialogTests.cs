@@ -133,6 +133,10 @@ namespace SyviVel.Maintenance.Tests
                     {
                         await Ui.Until(() => !Ui.Find<ProgressBar>(dashboard).Visible);
                         Assert.Equal(0, dashboard.ExitCode);
+                        // Reinstall and the plugin manager can be started from the window.
+                        var current = MaintenanceUiText.ForCurrentCulture();
+                        Assert.NotNull(Ui.Find<Button>(dashboard, button => button.Text == current[UiString.Reinstall]));
+                        Assert.NotNull(Ui.Find<Button>(dashboard, button => button.Text == current[UiString.ManagePlugins]));
                     });
                 }
                 finally
