@@ -45,7 +45,7 @@ namespace SyviVel.Maintenance
                     {
                         MaintenanceLog.Info(
                             "SyviVel background agent stopped because updates and Marketplace are disabled.");
-                        return 0;
+                        return ExitCodes.Success;
                     }
 
                     RecordHeartbeat();
@@ -54,11 +54,11 @@ namespace SyviVel.Maintenance
                     MaintenanceResult result = configuration.UpdatesConfigured
                         ? new MaintenanceApplication(hasEmbeddedPackage)
                             .Run(CommandLine.Parse(new[] { "scheduled-update" }, hasEmbeddedPackage))
-                        : new MaintenanceResult(0, "Marketplace catalog checked; SyviVel updates are disabled.", null);
+                        : new MaintenanceResult(ExitCodes.Success, "Marketplace catalog checked; SyviVel updates are disabled.", null);
 
                     // Exit code 70 is not logged as a warning because the busy case is retried on
                     // the shorter interval.
-                    if (result.ExitCode != 0 && result.ExitCode != 70)
+                    if (result.ExitCode != ExitCodes.Success && result.ExitCode != ExitCodes.OperationInProgress)
                     {
                         MaintenanceLog.Warn("Background update agent: " + result.Message);
                     }
@@ -81,7 +81,7 @@ namespace SyviVel.Maintenance
         {
             // Exit code 70 means another operation is busy; it retries after 15 seconds and takes
             // precedence over the pending-package and configured intervals.
-            if (exitCode == 70)
+            if (exitCode == ExitCodes.OperationInProgress)
             {
                 return OperationBusyRetryInterval;
             }
@@ -98,7 +98,7 @@ namespace SyviVel.Maintenance
             // gives a delay of 1800 seconds.
             return TimeSpan.FromMinutes(
                 configuration?.EffectiveUpdateIntervalMinutes
-                ?? 30);
+                ?? MaintenanceConfiguration.DefaultUpdateIntervalMinutes);
         }
 
         private static void RecordHeartbeat()

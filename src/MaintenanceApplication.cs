@@ -132,7 +132,7 @@ namespace SyviVel.Maintenance
             if (operationLock == null)
             {
                 return new MaintenanceResult(
-                    70,
+                    ExitCodes.OperationInProgress,
                     "Another SyviVel maintenance operation is already running.");
             }
 
@@ -163,7 +163,7 @@ namespace SyviVel.Maintenance
                         return Update(commandLine.Command == "scheduled-update");
                     case "background-agent":
                         return new MaintenanceResult(
-                            10,
+                            ExitCodes.InvalidArguments,
                             "The background update agent must be started by the executable host.");
                     case "status":
                         return Status();
@@ -180,17 +180,17 @@ namespace SyviVel.Maintenance
             catch (PackageValidationException ex)
             {
                 MaintenanceLog.Error("Plugin package validation failed.", ex);
-                return new MaintenanceResult(20, ex.Message);
+                return new MaintenanceResult(ExitCodes.PackageValidationFailed, ex.Message);
             }
             catch (InstallationNotFoundException ex)
             {
                 MaintenanceLog.Error("Front installation was not found.", ex);
-                return new MaintenanceResult(40, ex.Message);
+                return new MaintenanceResult(ExitCodes.InstallationNotFound, ex.Message);
             }
             catch (FrontRunningException ex)
             {
                 MaintenanceLog.Warn(ex.Message);
-                return new MaintenanceResult(30, ex.Message);
+                return new MaintenanceResult(ExitCodes.FrontIsRunning, ex.Message);
             }
             catch (UrlReservationConflictException ex)
             {
@@ -198,22 +198,22 @@ namespace SyviVel.Maintenance
                     $"{ex.Message} Existing SDDL: {ex.ExistingSddl}; requested SDDL: {ex.RequestedSddl}.");
                 // Only this result carries the exception, so the caller can read the existing and
                 // requested SDDL from it.
-                return new MaintenanceResult(55, ex.Message, ex);
+                return new MaintenanceResult(ExitCodes.UrlReservationConflict, ex.Message, ex);
             }
             catch (SystemConfigurationException ex)
             {
                 MaintenanceLog.Error("Windows configuration failed.", ex);
-                return new MaintenanceResult(50, ex.Message);
+                return new MaintenanceResult(ExitCodes.SystemConfigurationFailed, ex.Message);
             }
             catch (UpdateSecurityException ex)
             {
                 MaintenanceLog.Error("Secure update validation failed.", ex);
-                return new MaintenanceResult(60, ex.Message);
+                return new MaintenanceResult(ExitCodes.UpdateFailed, ex.Message);
             }
             catch (Exception ex)
             {
                 MaintenanceLog.Error("An unexpected maintenance failure occurred.", ex);
-                return new MaintenanceResult(100, ex.Message);
+                return new MaintenanceResult(ExitCodes.UnhandledFailure, ex.Message);
             }
         }
 
@@ -357,7 +357,7 @@ namespace SyviVel.Maintenance
                     knownBackup);
 
                 return new MaintenanceResult(
-                    0,
+                    ExitCodes.Success,
                     $"SyviVel {package.ApiVersion} {installation.Version} installed successfully. Start Syrve/iiko Front when ready.");
             }
             finally
@@ -432,7 +432,8 @@ namespace SyviVel.Maintenance
 
             // The default is 30 minutes when there is no previous state.
             target.UpdateIntervalMinutes =
-                previous?.EffectiveUpdateIntervalMinutes ?? 30;
+                previous?.EffectiveUpdateIntervalMinutes
+                ?? MaintenanceConfiguration.DefaultUpdateIntervalMinutes;
         }
 
         // The catalog of the embedded online channel is adopted only as a
@@ -516,7 +517,7 @@ namespace SyviVel.Maintenance
             ConfigureTrayApplication();
 
             return new MaintenanceResult(
-                0,
+                ExitCodes.Success,
                 "SyviVel URL reservation, firewall rule, maintenance host, and update task were repaired successfully.");
         }
 
@@ -536,7 +537,7 @@ namespace SyviVel.Maintenance
                 string message = "Signed updates are disabled because no update manifest and pinned certificate are configured.";
 
                 return new MaintenanceResult(
-                    scheduled ? 0 : 60,
+                    scheduled ? ExitCodes.Success : ExitCodes.UpdateFailed,
                     message);
             }
 
@@ -555,7 +556,7 @@ namespace SyviVel.Maintenance
 
                 // Front is still running, so the package stays staged for the next run.
                 return new MaintenanceResult(
-                    0,
+                    ExitCodes.Success,
                     "A verified SyviVel update is staged and will be installed after Front is stopped.");
             }
 
@@ -574,14 +575,14 @@ namespace SyviVel.Maintenance
             if (!result.UpdateAvailable)
             {
                 return new MaintenanceResult(
-                    0,
+                    ExitCodes.Success,
                     $"SyviVel is up to date ({configuration.InstalledVersion}).");
             }
 
             // A null result here means Front is running and the freshly staged package waits.
             return TryApplyPendingPackage(configuration)
                    ?? new MaintenanceResult(
-                       0,
+                       ExitCodes.Success,
                        $"SyviVel {result.Version} was downloaded and will be installed after Front is stopped.");
         }
 
@@ -653,7 +654,7 @@ namespace SyviVel.Maintenance
                 knownBackup);
 
             return new MaintenanceResult(
-                0,
+                ExitCodes.Success,
                 $"SyviVel {configuration.ApiVersion} {installation.Version} update installed successfully.");
         }
 
@@ -665,7 +666,7 @@ namespace SyviVel.Maintenance
             if (configuration == null)
             {
                 return new MaintenanceResult(
-                    40,
+                    ExitCodes.InstallationNotFound,
                     "SyviVel maintenance state was not found.");
             }
 
@@ -720,7 +721,7 @@ namespace SyviVel.Maintenance
             // The exit code depends only on whether the installation is usable: 0 if it is, 40
             // otherwise. A misaligned task is only logged.
             return new MaintenanceResult(
-                installation.IsUsable ? 0 : 40,
+                installation.IsUsable ? ExitCodes.Success : ExitCodes.InstallationNotFound,
                 $"API={configuration.ApiVersion}; version={installation.Version ?? configuration.InstalledVersion}; " +
                 $"installation={installation.State.ToString().ToLowerInvariant()}; " +
                 $"port={configuration.HttpPort}; updates={updates}; marketplace={marketplace}; pending={pending}; " +
@@ -771,7 +772,7 @@ namespace SyviVel.Maintenance
             configuration.Save();
 
             return new MaintenanceResult(
-                0,
+                ExitCodes.Success,
                 $"SyviVel was rolled back successfully to version {rollback.Version}.");
         }
 
@@ -781,7 +782,7 @@ namespace SyviVel.Maintenance
                 commandLine.Require("package"));
 
             return new MaintenanceResult(
-                0,
+                ExitCodes.Success,
                 $"Valid SyviVel package: API={package.ApiVersion}; " +
                 $"module={package.ModuleId}; version={package.Version}; port={package.HttpPort}.");
         }
@@ -789,7 +790,7 @@ namespace SyviVel.Maintenance
         private static MaintenanceResult Help()
         {
             return new MaintenanceResult(
-                0,
+                ExitCodes.Success,
                 "Commands:\n" +
                 "  install --package <zip> [--plugins-directory <path>] [--pos-user <account>]\n" +
                 "  install-online --api <V7|V8> [--plugins-directory <path>] [--pos-user <account>]\n" +

@@ -505,15 +505,15 @@ namespace SyviVel.Maintenance
                     // showing the loading text either way. The package cell uses embeddedPackage
                     // == null together with this flag to tell "still loading" from "failed".
                     packageLoadComplete = true;
-                    ExitCode = 0;
+                    ExitCode = ExitCodes.Success;
                     ShowReady();
                 }
                 catch (Exception exception)
                 {
                     packageLoadComplete = true;
-                    ExitCode = 20;
+                    ExitCode = ExitCodes.PackageValidationFailed;
                     MaintenanceLog.Error("Embedded setup package validation failed.", exception);
-                    ShowFailure(20);
+                    ShowFailure(ExitCodes.PackageValidationFailed);
                 }
                 finally
                 {
@@ -559,8 +559,8 @@ namespace SyviVel.Maintenance
                     await RunCommandAsync(MaintenanceOperation.Rollback, startupArguments);
                     break;
                 default:
-                    ExitCode = 10;
-                    ShowFailure(10);
+                    ExitCode = ExitCodes.InvalidArguments;
+                    ShowFailure(ExitCodes.InvalidArguments);
                     break;
             }
         }
@@ -595,7 +595,7 @@ namespace SyviVel.Maintenance
             // A null result means another operation was already running. Only exit code 40, which
             // ShowFailure presents as "installation missing", leads to the offer to pick a plugins
             // folder.
-            if (installResult == null || installResult.ExitCode != 40)
+            if (installResult == null || installResult.ExitCode != ExitCodes.InstallationNotFound)
             {
                 return;
             }
@@ -739,7 +739,7 @@ namespace SyviVel.Maintenance
                 // An exit code of 55 with conflict details gets exactly one confirmed retry with
                 // "--replace-url-reservation". The HasArgument check means a run that already
                 // carried the flag is never asked about again, so there can be no prompt loop.
-                if (result.ExitCode == 55
+                if (result.ExitCode == ExitCodes.UrlReservationConflict
                     && result.UrlReservationConflict != null
                     && !HasArgument(preparedArguments, "replace-url-reservation"))
                 {
@@ -772,7 +772,7 @@ namespace SyviVel.Maintenance
                 // Records the code of the last run, which is the retry if one happened. This is
                 // what ExitCode exposes to the caller of the form.
                 ExitCode = result.ExitCode;
-                if (result.ExitCode == 0)
+                if (result.ExitCode == ExitCodes.Success)
                 {
                     ShowSuccess(operation);
                 }
@@ -784,10 +784,10 @@ namespace SyviVel.Maintenance
             }
             catch (Exception exception)
             {
-                ExitCode = 100;
+                ExitCode = ExitCodes.UnhandledFailure;
                 MaintenanceLog.Error("Unhandled dashboard operation failure.", exception);
-                ShowFailure(100);
-                return new MaintenanceResult(100, exception.Message, null);
+                ShowFailure(ExitCodes.UnhandledFailure);
+                return new MaintenanceResult(ExitCodes.UnhandledFailure, exception.Message, null);
             }
             finally
             {
@@ -1165,25 +1165,25 @@ namespace SyviVel.Maintenance
             resultTitleLabel.ForeColor = Danger;
             switch (exitCode)
             {
-                case 20:
+                case ExitCodes.PackageValidationFailed:
                     resultTitleLabel.Text = text[UiString.PackageInvalid];
                     break;
-                case 30:
+                case ExitCodes.FrontIsRunning:
                     resultTitleLabel.Text = text[UiString.FrontMustBeStopped];
                     break;
-                case 40:
+                case ExitCodes.InstallationNotFound:
                     resultTitleLabel.Text = text[UiString.InstallationMissing];
                     break;
-                case 50:
+                case ExitCodes.SystemConfigurationFailed:
                     resultTitleLabel.Text = text[UiString.SystemConfigurationFailed];
                     break;
-                case 55:
+                case ExitCodes.UrlReservationConflict:
                     resultTitleLabel.Text = text[UiString.UrlReservationConflict];
                     break;
-                case 60:
+                case ExitCodes.UpdateFailed:
                     resultTitleLabel.Text = text[UiString.UpdateFailed];
                     break;
-                case 70:
+                case ExitCodes.OperationInProgress:
                     resultTitleLabel.Text = text[UiString.OperationInProgress];
                     break;
                 default:
