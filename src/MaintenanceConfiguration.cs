@@ -86,7 +86,7 @@ namespace SyviVel.Maintenance
         {
             get
             {
-                return UpdateUriPolicy.TryCreate(UpdateManifestUrl, AllowHttpUpdates, out Uri manifestUri) &&
+                return UpdateUriPolicy.TryCreate(UpdateManifestUrl, AllowHttpUpdates, out _) &&
                        !string.IsNullOrWhiteSpace(UpdateCertificateBase64);
             }
         }
@@ -95,7 +95,7 @@ namespace SyviVel.Maintenance
         {
             get
             {
-                return UpdateUriPolicy.TryCreate(PluginCatalogUrl, AllowHttpUpdates, out Uri catalogUri) &&
+                return UpdateUriPolicy.TryCreate(PluginCatalogUrl, AllowHttpUpdates, out _) &&
                        !string.IsNullOrWhiteSpace(UpdateCertificateBase64);
             }
         }

@@ -6,7 +6,7 @@ namespace SyviVel.Maintenance
 {
     /// <summary>
     /// Supplies the wording for one language, looked up by UiString key. Every instance points at
-    /// one of the four shared static tables built once per process, and the shown code never
+    /// one of the four shared static tables built once per process, and this class never
     /// changes a table after it is built, so instances can be handed out freely. A key missing from
     /// the chosen language falls back to English, so a partly translated language still shows
     /// complete screens.

@@ -136,23 +136,23 @@ namespace SyviVel.Maintenance
             // The format has one-second resolution in UTC. For example, 2024-03-05 14:07:09 gives
             // "20240305140709", so two archives made within the same second collide.
             string suffix = DateTime.UtcNow.ToString(TimestampFormat, CultureInfo.InvariantCulture);
-            string base_path = Path.Combine(backupRoot, directoryName + marker + suffix);
-            if (!Directory.Exists(base_path) && !File.Exists(base_path))
+            string basePath = Path.Combine(backupRoot, directoryName + marker + suffix);
+            if (!Directory.Exists(basePath) && !File.Exists(basePath))
             {
-                return base_path;
+                return basePath;
             }
             // The GUID suffix keeps a second archive from the same second from overwriting the
             // first.
-            return base_path + "-" + Guid.NewGuid().ToString("N");
+            return basePath + "-" + Guid.NewGuid().ToString("N");
         }
 
         private static void EnsureDirectChild(string root, string candidate)
         {
             DirectoryInfo parent = Directory.GetParent(candidate);
-            string parent_path = parent == null ? null : parent.FullName;
+            string parentPath = parent == null ? null : parent.FullName;
             // The root is trimmed because GetFullPath keeps a trailing separator on input like
             // "C:\\Plugins\\", while GetParent's FullName does not include one.
-            if (!string.Equals(parent_path, Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar),
+            if (!string.Equals(parentPath, Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar),
                 StringComparison.OrdinalIgnoreCase))
             {
                 throw new PackageValidationException("The plugin directory is outside Front.Net\\Plugins.");
